@@ -1,0 +1,13 @@
+using InTheHand.Net.Sockets;
+
+namespace DroidJoyServer.Connection.State
+{
+    internal class BluetoothState
+    {
+        public BluetoothClient RemoteSocket;
+        public string MacAddress;
+
+        public const int BufferLength = 2040;
+        public readonly byte[] Buffer = new byte[BufferLength];
+    }
+}

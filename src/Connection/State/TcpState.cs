@@ -1,0 +1,13 @@
+using System.Net.Sockets;
+
+namespace DroidJoyServer.Connection.State
+{
+    internal class TcpState
+    {
+        public Socket RemoteSocket;
+        public string RemoteIp;
+
+        public const int BufferLength = 1020;
+        public readonly byte[] Buffer = new byte[BufferLength];
+    }
+}

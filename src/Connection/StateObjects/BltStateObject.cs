@@ -1,0 +1,16 @@
+namespace DroidJoyServer.Connection.StateObjects
+{
+    /// <summary>
+    /// Receive state for one Bluetooth client; the buffer is sized by bufferLength.
+    /// </summary>
+    public class BltStateObject
+    {
+        public const int bufferLength = 1020;
+
+        public byte[] buffer = new byte[bufferLength];
+
+        public InTheHand.Net.Sockets.BluetoothClient remoteSocket;
+
+        public string macAddress;
+    }
+}

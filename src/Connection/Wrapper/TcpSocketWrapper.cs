@@ -1,0 +1,30 @@
+using System.Net.Sockets;
+
+namespace DroidJoyServer.Connection.Wrapper
+{
+    internal class TcpSocketWrapper : IConnectionWrapper
+    {
+        private readonly Socket RemoteSocket;
+
+        public TcpSocketWrapper(Socket remoteSocket)
+        {
+            RemoteSocket = remoteSocket;
+        }
+
+        public bool Close()
+        {
+            try
+            {
+                RemoteSocket.Shutdown(SocketShutdown.Both);
+                RemoteSocket.Close();
+                RemoteSocket.Dispose();
+
+                return true;
+            }
+            catch
+            {
+                return false;
+            }
+        }
+    }
+}
