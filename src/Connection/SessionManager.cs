@@ -8,7 +8,7 @@ using DroidJoyServer.Events;
 using DroidJoyServer.VJoyLogic;
 using DroidJoyServer.VJoyLogic.VJoyContainer;
 
-namespace DroidJoyServer.Connection
+namespace DroidJoyServer.Connection.ProtocolHandler
 {
     /// <summary>
     /// Holds one session per client address, each owning one virtual joystick; a joystick is never

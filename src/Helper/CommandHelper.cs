@@ -11,15 +11,24 @@ namespace DroidJoyServer.Helper
 		/// </summary>
 		public static IEnumerable<byte[]> SplitToCommands(byte[] data, int bytesRead)
 		{
+			return SplitToCommands(data, bytesRead, 10);
+		}
+
+		/// <summary>
+		/// Cuts the buffer into consecutive commands of commandLength bytes, and drops any
+		/// trailing partial command.
+		/// </summary>
+		public static IEnumerable<byte[]> SplitToCommands(byte[] data, int bytesRead, int commandLength)
+		{
 			var result = new List<byte[]>();
 			var pos = 0;
 			
 			for (var i = 0; i < bytesRead; i++)
 			{
-				// True when i reaches the 10th byte of the current chunk.
-				if (i - pos == 09)
+				// True when i reaches the last byte of the current chunk.
+				if (i - pos == commandLength - 1)
 				{
-					var buffer = new byte[10];
+					var buffer = new byte[commandLength];
 					Array.Copy(data, pos, buffer, 0, buffer.Length);
 					result.Add(buffer);
 

@@ -205,7 +205,7 @@ namespace DroidJoyServer.VJoyLogic
 		/// Returns a fresh copy of the descriptor template with the report id set, or null for ids
 		/// outside 1 to 4.
 		/// </summary>
-		private byte[] getVJoyDeviceData(int id)
+		internal static byte[] getVJoyDeviceData(int id)
 		{		
 			if (id <= 0 || id >= 5)
 			{

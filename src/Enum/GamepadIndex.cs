@@ -1,0 +1,10 @@
+namespace DroidJoyServer.Enum
+{
+    /// <summary>
+    /// The 1-based index of a gamepad tab.
+    /// </summary>
+    public enum GamepadIndex
+    {
+        FIRST = 1
+    }
+}

@@ -1,0 +1,31 @@
+using System;
+using System.Windows.Input;
+
+namespace DroidJoyServer.ViewModel
+{
+    /// <summary>
+    /// A command that runs CommandAction; without a CanExecuteFunc it can always execute. WPF
+    /// queries it again through CommandManager.
+    /// </summary>
+    public class DelegateCommand : ICommand
+    {
+        public Action CommandAction { get; set; }
+        public Func<bool> CanExecuteFunc { get; set; }
+
+        public void Execute(object parameter)
+        {
+            CommandAction();
+        }
+
+        public bool CanExecute(object parameter)
+        {
+            return CanExecuteFunc == null || CanExecuteFunc();
+        }
+
+        public event EventHandler CanExecuteChanged
+        {
+            add { CommandManager.RequerySuggested += value; }
+            remove { CommandManager.RequerySuggested -= value; }
+        }
+    }
+}
