@@ -11,7 +11,6 @@ namespace DroidJoyServer.Tests
     /// SettingsManager reads GamepadSettings.xml from the current directory when it is created,
     /// as at the program's start; each test works in a directory of its own.
     /// </summary>
-    [Collection("Current directory")]
     public class SettingsManagerTests : IDisposable
     {
         private readonly string _previousDirectory = Environment.CurrentDirectory;

@@ -170,7 +170,7 @@ namespace DroidJoyServer.Connection
                 _udpServerSocket.SetSocketOption(SocketOptionLevel.IPv6, SocketOptionName.IPv6Only, false);
                 _udpServerSocket.Bind(localEndPoint);
 
-                EndPoint remote = new IPEndPoint(IPAddress.Any, 0);
+                EndPoint remote = new IPEndPoint(IPAddress.IPv6Any, 0);
                 var state = new UdpState { RemoteSocket = _udpServerSocket };
                 _udpServerSocket.BeginReceiveFrom(state.Buffer, 0, state.Buffer.Length, SocketFlags.None, ref remote, _udpHandler.ReceiveCallback, state);
             }
@@ -233,7 +233,7 @@ namespace DroidJoyServer.Connection
                 using (Socket socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, 0))
                 {
                     socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
-                    socket.Connect("8.8.8.8", 33154);
+                    socket.Connect(Properties.Settings.Default.LocalAddressLookupHost, 33154);
                     IPEndPoint endPoint = socket.LocalEndPoint as IPEndPoint;
                 
                     if (endPoint != null)

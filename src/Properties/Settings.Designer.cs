@@ -60,5 +60,20 @@ namespace DroidJoyServer.Properties {
                 this["ShowDriverErrors"] = value;
             }
         }
+        
+        /// <summary>
+        /// The host that a UDP socket is pointed at to find the local address that reaches it.
+        /// </summary>
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("8.8.8.8")]
+        public string LocalAddressLookupHost {
+            get {
+                return ((string)(this["LocalAddressLookupHost"]));
+            }
+            set {
+                this["LocalAddressLookupHost"] = value;
+            }
+        }
     }
 }

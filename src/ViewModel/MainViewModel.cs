@@ -686,7 +686,8 @@ namespace DroidJoyServer.ViewModel
             messageManager = MessageManager.GetInstance();
             settingsManager = SettingsManager.GetInstance();
             gamepadManager = GamepadManager.GetInstance();
-            connectionManager = ConnectionManager.GetInstance(gamepadManager, 4268, 4269);
+            connectionManager = ConnectionManager.GetInstance(gamepadManager, Properties.Settings.Default.ConnectionPort,
+                                                             Properties.Settings.Default.BroadcastPort);
             sessionManager = SessionManager.GetInstance(gamepadManager);
         }
 

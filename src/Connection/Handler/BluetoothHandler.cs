@@ -234,12 +234,12 @@ namespace DroidJoyServer.Connection.Handler
         }
 
         /// <summary>
-        /// On vJoy, mapped buttons 11 and 12 drive the Z and RZ axes to full instead of pressing a
-        /// button, and 13 and 14 are ignored.
+        /// On vXbox, mapped buttons 11 and 12 drive the Z and RZ trigger axes to full instead of
+        /// pressing a button, and 13 and 14 are ignored.
         /// </summary>
         private void PressGamepadButton(vGen gamepad, int deviceHandle, DevType gamepadType, uint pressedButton)
         {
-            if (gamepadType.Equals(DevType.vJoy))
+            if (gamepadType.Equals(DevType.vXbox))
             {
                 if (pressedButton.Equals(11) || pressedButton.Equals(12))
                 {
@@ -255,12 +255,12 @@ namespace DroidJoyServer.Connection.Handler
         }
 
         /// <summary>
-        /// Mirrors PressGamepadButton so a release undoes each press: on vJoy, 11 and 12 return Z
+        /// Mirrors PressGamepadButton so a release undoes each press: on vXbox, 11 and 12 return Z
         /// and RZ to 0, and 13 and 14 are ignored.
         /// </summary>
         private void ReleaseGamepadButton(vGen gamepad, int deviceHandle, DevType gamepadType, uint pressedButton)
         {
-            if (gamepadType.Equals(DevType.vJoy))
+            if (gamepadType.Equals(DevType.vXbox))
             {
                 if (pressedButton.Equals(11) || pressedButton.Equals(12))
                 {

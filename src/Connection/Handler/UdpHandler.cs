@@ -36,7 +36,7 @@ internal class UdpHandler
         var state = (UdpState) result.AsyncState;
         var remoteSocket = state.RemoteSocket;
         // A placeholder that EndReceiveFrom overwrites with the sender's endpoint.
-        EndPoint remoteEndpoint = new IPEndPoint(IPAddress.Any, 0);
+        EndPoint remoteEndpoint = new IPEndPoint(IPAddress.IPv6Any, 0);
         var remoteIp = string.Empty;
 
         try
@@ -107,7 +107,7 @@ internal class UdpHandler
                         break;
                 }
 
-                EndPoint newRemote = new IPEndPoint(IPAddress.Any, 0);
+                EndPoint newRemote = new IPEndPoint(IPAddress.IPv6Any, 0);
                 remoteSocket.BeginReceiveFrom(state.Buffer, 0, state.Buffer.Length, SocketFlags.None,
                     ref newRemote,
                     ReceiveCallback, state);
@@ -135,7 +135,7 @@ internal class UdpHandler
     private void CloseConnection(Socket remoteSocket, UdpState state, string remoteIp)
     {
         _sessionManager.TryToRemoveSession(remoteIp);
-        EndPoint newRemoteEndpoint = new IPEndPoint(IPAddress.Any, 0);
+        EndPoint newRemoteEndpoint = new IPEndPoint(IPAddress.IPv6Any, 0);
         remoteSocket.BeginReceiveFrom(state.Buffer, 0, state.Buffer.Length, SocketFlags.None, ref newRemoteEndpoint,
             ReceiveCallback, state);
     }
