@@ -6,6 +6,9 @@ using System;
 using System.Drawing;
 using System.Windows;
 using System.Windows.Forms;
+using System.Windows.Markup;
+
+[assembly: XmlnsDefinition("http://www.hardcodet.net/taskbar", "Hardcodet.Wpf.TaskbarNotification")]
 
 namespace Hardcodet.Wpf.TaskbarNotification
 {
@@ -26,6 +29,13 @@ namespace Hardcodet.Wpf.TaskbarNotification
         {
             _notifyIcon = new NotifyIcon { Icon = SystemIcons.Application, Visible = true };
             _notifyIcon.MouseUp += NotifyIcon_MouseUp;
+        }
+
+        /// <summary>The text shown when the mouse rests on the icon.</summary>
+        public string ToolTipText
+        {
+            get { return _notifyIcon.Text; }
+            set { _notifyIcon.Text = value; }
         }
 
         public void ShowBalloonTip(string title, string message, BalloonIcon symbol)

@@ -8,7 +8,8 @@ namespace DroidJoyServer.Control
     public partial class GamepadView : UserControl
     {
         /// <summary>
-        /// Builds the view from GamepadView.xaml, which holds a single PluggedCheckBox.
+        /// Builds the view from GamepadView.xaml: the PluggedCheckBox, a choice of gamepad button for
+        /// each button the phone sends, and the Save and Default buttons.
         /// </summary>
         public GamepadView()
         {
