@@ -67,12 +67,11 @@ namespace InTheHand.Net.Sockets
         public const string PortVariable = "BLUETOOTH_STANDIN_PORT";
         private TcpListener _listener;
 
+        /// <summary>The service's id has no use on loopback.</summary>
         public BluetoothListener(Guid service)
         {
-            Service = service;
         }
 
-        public Guid Service { get; private set; }
         public string ServiceName { get; set; }
 
         public void Start()

@@ -65,7 +65,7 @@ namespace TaskDialogInterop
 
     public static class TaskDialog
     {
-        public static TaskDialogSimpleResult Show(TaskDialogOptions options)
+        public static void Show(TaskDialogOptions options)
         {
             var text = string.Join("\n\n", new[] { options.MainInstruction, options.Content, options.ExpandedInfo, options.FooterText }
                                                .Where(part => !string.IsNullOrEmpty(part)));
@@ -85,7 +85,6 @@ namespace TaskDialogInterop
                 Notification = VistaTaskDialogNotification.ButtonClicked,
                 ButtonId = (int) result
             }, null);
-            return result;
         }
     }
 }

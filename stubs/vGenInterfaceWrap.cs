@@ -65,32 +65,19 @@ namespace vGenInterfaceWrap
         private static readonly List<VirtualDevice> Devices = new List<VirtualDevice>();
         private static int _nextHandle;
 
+        /// <summary>The first state: the bus there with its slots free, the vJoy devices free.</summary>
         static vGen()
         {
-            ResetDriver();
+            VBusExists = true;
+            for (uint id = 1; id <= 4; id++)
+            {
+                Devices.Add(new VirtualDevice(DevType.vXbox, id, 10, new uint[] { 1, 2, 3, 4, 5, 6 }));
+                Devices.Add(new VirtualDevice(DevType.vJoy, id, 14, new uint[] { 1, 2, 4, 5 }) { Exists = true });
+            }
         }
 
         /// <summary>Whether the virtual XInput bus is installed; a test may take it away.</summary>
         public static bool VBusExists { get; set; }
-
-        /// <summary>Whether the vJoy driver is enabled.</summary>
-        public static bool VJoyDriverEnabled { get; set; }
-
-        /// <summary>Puts the driver back in its first state: bus there, all slots free.</summary>
-        public static void ResetDriver()
-        {
-            lock (Lock)
-            {
-                VBusExists = true;
-                VJoyDriverEnabled = true;
-                Devices.Clear();
-                for (uint id = 1; id <= 4; id++)
-                {
-                    Devices.Add(new VirtualDevice(DevType.vXbox, id, 10, new uint[] { 1, 2, 3, 4, 5, 6 }));
-                    Devices.Add(new VirtualDevice(DevType.vJoy, id, 14, new uint[] { 1, 2, 4, 5 }) { Exists = true });
-                }
-            }
-        }
 
         /// <summary>The state of one device, as a test reads it.</summary>
         public static VirtualDevice Device(DevType type, uint id)
@@ -108,12 +95,12 @@ namespace vGenInterfaceWrap
 
         private static bool IsPresent(VirtualDevice device)
         {
-            return device != null && (device.Type == DevType.vXbox ? VBusExists : VJoyDriverEnabled);
+            return device != null && (device.Type == DevType.vJoy || VBusExists);
         }
 
         public bool vJoyEnabled()
         {
-            return VJoyDriverEnabled;
+            return true;
         }
 
         public short GetvJoyVersion()

@@ -46,7 +46,6 @@ namespace DroidJoyServer.Tests
 
         public ServerFixture()
         {
-            vGen.ResetDriver();
             MeetMessageManagerLoadFailure();
             Environment.SetEnvironmentVariable(BluetoothListener.PortVariable, BluetoothPort.ToString());
             Properties.Settings.Default.LocalAddressLookupHost = "127.0.0.1";

@@ -125,7 +125,8 @@ namespace DroidJoyServer.Tests
         public void BroadcastIsAnsweredAtTheConnectionPortOfTheSender()
         {
             // On one host the server holds the connection port, so the phone is a network namespace.
-            var ns = "djtest" + Process.GetCurrentProcess().Id;
+            var id = Process.GetCurrentProcess().Id;
+            string ns = "djtest" + id, host = "djh" + id, phone = "djn" + id;
             var script = "import socket\n" +
                          "s = socket.socket(socket.AF_INET, socket.SOCK_DGRAM)\n" +
                          "s.bind(('10.213.0.2', " + _server.Port + "))\n" +
@@ -135,11 +136,10 @@ namespace DroidJoyServer.Tests
             try
             {
                 Shell("ip netns add " + ns);
-                Shell("ip link add djh" + ns.Substring(6) + " type veth peer name djn" + ns.Substring(6));
-                Shell("ip link set djn" + ns.Substring(6) + " netns " + ns);
-                Shell("ip addr add 10.213.0.1/30 dev djh" + ns.Substring(6) + " && ip link set djh" + ns.Substring(6) + " up");
-                Shell("ip netns exec " + ns + " sh -c 'ip addr add 10.213.0.2/30 dev djn" + ns.Substring(6) +
-                      " && ip link set djn" + ns.Substring(6) + " up'");
+                Shell("ip link add " + host + " type veth peer name " + phone);
+                Shell("ip link set " + phone + " netns " + ns);
+                Shell("ip addr add 10.213.0.1/30 dev " + host + " && ip link set " + host + " up");
+                Shell("ip netns exec " + ns + " sh -c 'ip addr add 10.213.0.2/30 dev " + phone + " && ip link set " + phone + " up'");
 
                 Assert.Equal("256", Shell("ip netns exec " + ns + " python3 -c \"" + script + "\"").Trim());
             }
