@@ -120,6 +120,15 @@ namespace DroidJoyServer.Tests
             WaitFor(() => _ended.TryRemove(session.Ip, out ended), "the end of the session of " + session.Ip);
         }
 
+        /// <summary>Waits for the end of any session that the server made for addressEnd.</summary>
+        public void WaitForEndOfAnySession(string addressEnd)
+        {
+            foreach (var session in _sessions.Values.Where(s => s.Ip.EndsWith(addressEnd)).ToList())
+            {
+                WaitForSessionEnd(session);
+            }
+        }
+
         public TcpClient ConnectTcp(string localAddress)
         {
             var client = new TcpClient(new IPEndPoint(IPAddress.Parse(localAddress), 0));
@@ -146,6 +155,16 @@ namespace DroidJoyServer.Tests
         {
             var bytes = commands.SelectMany(c => c).ToArray();
             client.GetStream().Write(bytes, 0, bytes.Length);
+        }
+
+        /// <summary>Sends the commands cut after byte cut, so that they arrive in two reads.</summary>
+        public static void SendInTwoReads(TcpClient client, int cut, params byte[][] commands)
+        {
+            var bytes = commands.SelectMany(c => c).ToArray();
+            client.NoDelay = true;
+            client.GetStream().Write(bytes, 0, cut);
+            Thread.Sleep(200);
+            client.GetStream().Write(bytes, cut, bytes.Length - cut);
         }
     }
 }

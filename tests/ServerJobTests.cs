@@ -42,23 +42,47 @@ namespace DroidJoyServer.Tests
         [Fact]
         public void TcpClientPressesMappedButtonsAndPovThenDisconnects()
         {
-            using (var client = _server.ConnectTcp("127.0.0.11"))
+            // Two gamepads of the same mapping: should the server read the address of the client
+            // that drops before it drops, that client holds one of them until its session ends.
+            var mapping = _server.GamepadSettings.GamepadStates[0].Mapping;
+            var settings = new GamepadSettings { GamepadStates = _server.GamepadSettings.GamepadStates.ConvertAll(s => new GamepadState
             {
-                var session = _server.WaitForSession("127.0.0.11");
-                var device = Device(session.GamepadModel);
-                Assert.Equal(DevType.vXbox, session.GamepadModel.GamepadType);
+                Index = s.Index, Type = s.Type, PluggedIn = s.Index <= 2, Mapping = mapping
+            }) };
+            _server.GamepadManager.ConfigureGamepads(settings);
+            try
+            {
+                // A client that drops at once must not stop the server taking the next.
+                using (var dropped = _server.ConnectTcp("127.0.0.10"))
+                {
+                    dropped.LingerState = new LingerOption(true, 0);
+                }
 
-                Send(client, Command('b', 3));
-                WaitFor(() => Pressed(device, 4), "mapped button 4 pressed");
-                Send(client, Command('f', 3));
-                WaitFor(() => !Pressed(device, 4), "mapped button 4 released");
-                Send(client, Command('p', 1));
-                WaitFor(() => device.Pov == 25f, "POV right");
-                Send(client, Command('o'));
-                WaitFor(() => device.Pov == PovDirectionsUtils.NEUTRAL, "POV centred");
+                using (var client = _server.ConnectTcp("127.0.0.11"))
+                {
+                    var session = _server.WaitForSession("127.0.0.11");
+                    // The end of a session resets every gamepad: that of the dropped client must
+                    // come first.
+                    _server.WaitForEndOfAnySession("127.0.0.10");
+                    var device = Device(session.GamepadModel);
+                    Assert.Equal(DevType.vXbox, session.GamepadModel.GamepadType);
 
-                Send(client, Command('d'));
-                _server.WaitForSessionEnd(session);
+                    SendInTwoReads(client, 6, Command('b', 3));
+                    WaitFor(() => Pressed(device, 4), "mapped button 4 pressed");
+                    Send(client, Command('f', 3));
+                    WaitFor(() => !Pressed(device, 4), "mapped button 4 released");
+                    Send(client, Command('p', 1));
+                    WaitFor(() => device.Pov == 25f, "POV right");
+                    Send(client, Command('o'));
+                    WaitFor(() => device.Pov == PovDirectionsUtils.NEUTRAL, "POV centred");
+
+                    Send(client, Command('d'));
+                    _server.WaitForSessionEnd(session);
+                }
+            }
+            finally
+            {
+                _server.GamepadManager.ConfigureGamepads(_server.GamepadSettings);
             }
         }
 
@@ -111,7 +135,7 @@ namespace DroidJoyServer.Tests
                 device = Device(session.GamepadModel);
 
                 // Mapped button 11 is the left trigger of an XInput pad: its Z axis.
-                Send(client, Command('b', 3), Command('b', 11), Command('l', StickMax, 0));
+                SendInTwoReads(client, 20, Command('b', 3), Command('b', 11), Command('l', StickMax, 0));
                 WaitFor(() => Pressed(device, 4) && Axis(device, AxisValuesUtils.Z) == 100f, "button and trigger");
                 WaitFor(() => Axis(device, AxisValuesUtils.X) == 100f && Axis(device, AxisValuesUtils.Y) == 100f, "left stick");
                 Send(client, Command('f', 11));

@@ -251,29 +251,32 @@ namespace DroidJoyServer.Connection
         {
             try
             {
-                var broadcastSocket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
-                var localEndPoint = new IPEndPoint(IPAddress.Any, _broadcastPort);
-                broadcastSocket.Bind(localEndPoint);
-
-                while (true)
+                // Closed also when Bind or ReceiveFrom throws, e.g. with the port in use.
+                using (var broadcastSocket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp))
                 {
-                    EndPoint remoteEndPoint = new IPEndPoint(IPAddress.Any, 0);
-                    var buffer = new byte[MaxUdpDatagramLength];
-                    broadcastSocket.ReceiveFrom(buffer, ref remoteEndPoint);
-                    int broadcastCode;
-                    int.TryParse(Encoding.ASCII.GetString(buffer, 0, 2), out broadcastCode);
+                    var localEndPoint = new IPEndPoint(IPAddress.Any, _broadcastPort);
+                    broadcastSocket.Bind(localEndPoint);
 
-                    if (broadcastCode == MagicBroadcastCode)
+                    while (true)
                     {
-                        for (var i = 0; i < 3; i++)
-                        {
-                            var ipAddress = ((IPEndPoint) remoteEndPoint).Address;
-                            AnswerBroadcastCall(ipAddress);
-                            Thread.Sleep(50);
-                        }
-                    }
+                        EndPoint remoteEndPoint = new IPEndPoint(IPAddress.Any, 0);
+                        var buffer = new byte[MaxUdpDatagramLength];
+                        broadcastSocket.ReceiveFrom(buffer, ref remoteEndPoint);
+                        int broadcastCode;
+                        int.TryParse(Encoding.ASCII.GetString(buffer, 0, 2), out broadcastCode);
 
-                    Thread.Sleep(1500);
+                        if (broadcastCode == MagicBroadcastCode)
+                        {
+                            for (var i = 0; i < 3; i++)
+                            {
+                                var ipAddress = ((IPEndPoint) remoteEndPoint).Address;
+                                AnswerBroadcastCall(ipAddress);
+                                Thread.Sleep(50);
+                            }
+                        }
+
+                        Thread.Sleep(1500);
+                    }
                 }
                 // ReSharper disable once FunctionNeverReturns
             }
@@ -343,6 +346,9 @@ namespace DroidJoyServer.Connection
             catch (Exception e)
             {
                 Logger.Error(e);
+                // A client that fails during its setup, e.g. one that dropped at once, must not
+                // end accepting for the others.
+                _tcpServerSocket.BeginAccept(AcceptTcpCallback, _tcpServerSocket);
             }
         }
 
@@ -388,6 +394,7 @@ namespace DroidJoyServer.Connection
             catch (Exception e)
             {
                 Logger.Error(e);
+                _bluetoothListener.BeginAcceptBluetoothClient(AcceptBluetoothCallback, _bluetoothListener);
             }
         }
 

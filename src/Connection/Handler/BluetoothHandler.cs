@@ -61,8 +61,9 @@ namespace DroidJoyServer.Connection.Handler
                         return;
                     }
 
-                    // Reads shorter than 13 bytes are skipped but still re-arm the next read
-                    // below.
+                    nBytes += btState.PartialCommandLength;
+                    // Fewer than 13 bytes are not parsed yet; they wait below for the rest of the
+                    // command.
                     if (nBytes >= 13)
                     {
                         // Each command starts with a letter byte. 'b', 'f' and 'p' carry one value
@@ -170,12 +171,16 @@ namespace DroidJoyServer.Connection.Handler
                             }
                         }
                     }
+                    // A command cut off by the end of the read moves to the buffer's start, and the
+                    // next read goes on after it.
+                    btState.PartialCommandLength = nBytes % CommandUtil.CommandLength;
+                    Array.Copy(btState.Buffer, nBytes - btState.PartialCommandLength, btState.Buffer, 0, btState.PartialCommandLength);
                     if (readNextMsg)
                     {
                         // The receive loop continues only through this call; any path that skips
                         // it ends reading for the connection.
-                        remoteClient.GetStream().BeginRead(btState.Buffer, 0, btState.Buffer.Length, ReceiveCallback,
-                            btState);
+                        remoteClient.GetStream().BeginRead(btState.Buffer, btState.PartialCommandLength,
+                            btState.Buffer.Length - btState.PartialCommandLength, ReceiveCallback, btState);
                     }
                 }
                 else
@@ -196,9 +201,10 @@ namespace DroidJoyServer.Connection.Handler
             }
             catch (Exception err)
             {
-                // Other errors are only logged; no read is re-armed and the session is not
-                // removed.
+                // Other errors, such as a failing gamepad call, end the session, as no read is
+                // re-armed.
                 Logger.Error(err);
+                CloseConnection(btState.MacAddress);
             }
         }
 

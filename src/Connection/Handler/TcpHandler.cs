@@ -66,8 +66,9 @@ namespace DroidJoyServer.Connection.Handler
                         }
                     }
 
-                    // Reads shorter than 13 bytes are not parsed, but the receive is still queued
-                    // again below.
+                    bytesRead += clientState.PartialCommandLength;
+                    // Fewer than 13 bytes are not parsed yet; they wait below for the rest of the
+                    // command.
                     if (bytesRead >= 13)
                     {
                         // One read can carry several commands, and they are applied in the order
@@ -136,10 +137,15 @@ namespace DroidJoyServer.Connection.Handler
                         }
                     }
 
+                    // A command cut off by the end of the read moves to the buffer's start, and the
+                    // next read goes on after it.
+                    clientState.PartialCommandLength = bytesRead % CommandUtil.CommandLength;
+                    Array.Copy(clientState.Buffer, bytesRead - clientState.PartialCommandLength, clientState.Buffer, 0, clientState.PartialCommandLength);
                     if (clientCommunicationEstablished)
                     {
                         // continuously listening for further receptions
-                        remoteSocket.BeginReceive(clientState.Buffer, 0, clientState.Buffer.Length, SocketFlags.None,
+                        remoteSocket.BeginReceive(clientState.Buffer, clientState.PartialCommandLength,
+                            clientState.Buffer.Length - clientState.PartialCommandLength, SocketFlags.None,
                             ReceiveCallback, clientState);
                     }
                 }
@@ -165,7 +171,9 @@ namespace DroidJoyServer.Connection.Handler
             }
             catch (Exception ex)
             {
+                // No receive is queued again, so the session ends.
                 Logger.Error(ex);
+                CloseConnection(clientState.RemoteIp);
             }
         }
 

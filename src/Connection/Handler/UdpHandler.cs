@@ -126,6 +126,16 @@ internal class UdpHandler
                 CloseConnection(remoteSocket, state, remoteIp);
             }
         }
+        catch (ObjectDisposedException)
+        {
+            // The socket is closed, so there is nothing to read any more.
+        }
+        catch (Exception)
+        {
+            // Any other failure, such as a gamepad call, ends the sender's session, and the socket
+            // goes on reading for the others.
+            CloseConnection(remoteSocket, state, remoteIp);
+        }
     }
 
     /// <summary>

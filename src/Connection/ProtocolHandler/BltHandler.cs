@@ -70,8 +70,8 @@ namespace DroidJoyServer.Connection.ProtocolHandler
 						}
 					}
 					
-					// Reads shorter than one 10-byte command are dropped, but the stream is still
-					// re-read.
+					bytesRead += state.partialCommandLength;
+					// Fewer than 10 bytes are not parsed yet; they wait below for the rest of the command.
 					if (bytesRead >= 10)
 					{
 						var data = CommandHelper.SplitToCommands(state.buffer, bytesRead);
@@ -164,12 +164,16 @@ namespace DroidJoyServer.Connection.ProtocolHandler
 	        			}
 					}
 					
+					// A command cut off by the end of the read moves to the buffer's start, and the next
+					// read goes on after it.
+					state.partialCommandLength = bytesRead % 10;
+					Array.Copy(state.buffer, bytesRead - state.partialCommandLength, state.buffer, 0, state.partialCommandLength);
 					// The next read is started only after this whole batch has been applied, so
 					// callbacks never overlap.
 					if (shutdown)
 					{
 						var stream = remoteSocket.GetStream();
-						stream.BeginRead(state.buffer, 0, state.buffer.Length, ar => ReceiveCallback(ar), state);
+						stream.BeginRead(state.buffer, state.partialCommandLength, state.buffer.Length - state.partialCommandLength, ar => ReceiveCallback(ar), state);
 					}
 				}
 				else {
@@ -188,6 +192,11 @@ namespace DroidJoyServer.Connection.ProtocolHandler
 			catch (ObjectDisposedException)
 			{
 				return;
+			}
+			catch (Exception)
+			{
+				// Any other failure, such as a joystick call, ends the session.
+				closeConnection(state.macAddress);
 			}
 		}
 		

@@ -64,7 +64,8 @@ namespace DroidJoyServer.Connection.ProtocolHandler
 						}
 					}
 					
-					// Reads shorter than one 10-byte command are dropped, but receiving continues.
+					bytesRead += state.partialCommandLength;
+					// Fewer than 10 bytes are not parsed yet; they wait below for the rest of the command.
 					if (bytesRead >= 10)
 					{
 						var data = CommandHelper.SplitToCommands(state.buffer, bytesRead);
@@ -123,11 +124,15 @@ namespace DroidJoyServer.Connection.ProtocolHandler
 	        			}
 					}
 					
+					// A command cut off by the end of the read moves to the buffer's start, and the next
+					// read goes on after it.
+					state.partialCommandLength = bytesRead % 10;
+					Array.Copy(state.buffer, bytesRead - state.partialCommandLength, state.buffer, 0, state.partialCommandLength);
 					if (shutdown)
 					{
 						// Re-armed only after the whole buffer is processed, so receives stay
 						// sequential.
-						remoteSocket.BeginReceive(state.buffer, 0, state.buffer.Length, SocketFlags.None, new AsyncCallback(ReceiveCallback), state);	
+						remoteSocket.BeginReceive(state.buffer, state.partialCommandLength, state.buffer.Length - state.partialCommandLength, SocketFlags.None, new AsyncCallback(ReceiveCallback), state);	
 					}
 				}
 				else {
@@ -145,6 +150,11 @@ namespace DroidJoyServer.Connection.ProtocolHandler
 			catch (ObjectDisposedException)
 			{
 				return;
+			}
+			catch (Exception)
+			{
+				// Any other failure, such as a joystick call, ends the session.
+				closeConnection(state.remoteIp);
 			}
 		}
 		

@@ -129,6 +129,16 @@ namespace DroidJoyServer.Connection.ProtocolHandler
 					closeConnection(remoteSocket, state, remoteIp);
 				}
 			}
+			catch (ObjectDisposedException)
+			{
+				return;
+			}
+			catch (Exception)
+			{
+				// Any other failure, such as a joystick call, ends the sender's session, and the socket
+				// goes on reading for the others.
+				closeConnection(remoteSocket, state, remoteIp);
+			}
 		}
 
 		/// <summary>

@@ -12,5 +12,8 @@ namespace DroidJoyServer.Connection.StateObjects
         public InTheHand.Net.Sockets.BluetoothClient remoteSocket;
 
         public string macAddress;
+
+        // Bytes of a command cut off at the end of the last read, kept at the buffer's start.
+        public int partialCommandLength;
     }
 }

@@ -17,5 +17,7 @@ namespace DroidJoyServer.Connection.StateObjects
 
         // Receive buffer.
         public byte[] buffer = new byte[bufferLength];
+        // Bytes of a command cut off at the end of the last read, kept at the buffer's start.
+        public int partialCommandLength;
 	}
 }

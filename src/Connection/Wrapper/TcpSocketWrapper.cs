@@ -23,6 +23,9 @@ namespace DroidJoyServer.Connection.Wrapper
             }
             catch
             {
+                // Shutdown throws on a connection the peer already reset; the handle is still
+                // released.
+                RemoteSocket.Close();
                 return false;
             }
         }
