@@ -92,6 +92,7 @@ namespace DroidJoyServer.Gamepad
                         catch (Exception)
                         {
                             Logger.Error("An unkown error occurred. Could not aquire gamepads.");
+                            _deviceErrors.Add("An unknown error occurred. Could not acquire the gamepads.");
                         }
                     });
 
@@ -106,10 +107,10 @@ namespace DroidJoyServer.Gamepad
                         // Abort raises ThreadAbortException in the worker, which is caught and
                         // logged there.
                         aquireThread.Abort();
-                        // Each timeout raises the timeout by 15000 ms while it is below 130000, so
-                        // 60000 becomes 75000 and the next run waits 150000 ms. The field is
-                        // static, so the growth lasts for the whole process.
-                        _gamepadConfigureTimeoutMs = _gamepadConfigureTimeoutMs < GamepadConfigureTimeoutMaxMs
+                        // Each timeout raises the timeout by 15000 ms up to 130000, so 60000 becomes
+                        // 75000 and the next run waits 150000 ms. The field is static, so the
+                        // growth lasts for the whole process.
+                        _gamepadConfigureTimeoutMs = _gamepadConfigureTimeoutMs + GamepadConfigureTimeoutIncreas < GamepadConfigureTimeoutMaxMs
                                                         ? _gamepadConfigureTimeoutMs + GamepadConfigureTimeoutIncreas
                                                         : GamepadConfigureTimeoutMaxMs;
                     }
@@ -456,12 +457,10 @@ namespace DroidJoyServer.Gamepad
                                   "DroidJoy is using virtual DInput gamepad instead." +
                                   "\n\nPlease note: you must calibrate the virtual DInput gamepad in the game you want to play!");
 
-                // The driver and registry setup only runs while DInput is not yet marked
-                // available. The XInput-configured states are reused as DInput devices.
-                if (!_isDInputAvailable)
-                {
-                    ConfigureDInputDevices(configuredXInputDevices);
-                }
+                // The driver and registry setup runs on every configuration, so that a changed
+                // number of gamepads gets its device slots. The XInput-configured states are reused
+                // as DInput devices.
+                ConfigureDInputDevices(configuredXInputDevices);
 
                 SetUpDInputDevices(configuredXInputDevices);
             }
@@ -488,12 +487,15 @@ namespace DroidJoyServer.Gamepad
                     RegistryKey keyDevice = Registry.LocalMachine.OpenSubKey(RegistryDataLocationTemp + i);
                     if (keyDevice == null)
                         keyDevice = Registry.LocalMachine.CreateSubKey(RegistryDataLocationTemp + i);
-                    byte[] hidReportDescriptor = getVJoyDeviceData(i);
-                    if (hidReportDescriptor == null)
-                        return false;
-                    keyDevice.SetValue(HidReportDesctiptor, hidReportDescriptor);
-                    // The size value is the descriptor length in bytes.
-                    keyDevice.SetValue(HidReportDesctiptorSize, hidReportDescriptor.Length);
+                    using (keyDevice)
+                    {
+                        byte[] hidReportDescriptor = getVJoyDeviceData(i);
+                        if (hidReportDescriptor == null)
+                            return false;
+                        keyDevice.SetValue(HidReportDesctiptor, hidReportDescriptor);
+                        // The size value is the descriptor length in bytes.
+                        keyDevice.SetValue(HidReportDesctiptorSize, hidReportDescriptor.Length);
+                    }
                 }
                 // Called only after every device key has been written.
                 refresh_vjoy_specific((ushort)GetvJoyVersion());

@@ -171,16 +171,19 @@ namespace DroidJoyServer.VJoyLogic
 						deviceRegistryKey = Registry.LocalMachine.CreateSubKey(RegistryDataLocationTemp + i);
 					}
 					
-					var data = getVJoyDeviceData(i);
-					if (data == null)
+					using (deviceRegistryKey)
 					{
-						// Only happens for count above 4, after the earlier devices were already
-						// written.
-						return false;
-					}
+						var data = getVJoyDeviceData(i);
+						if (data == null)
+						{
+							// Only happens for count above 4, after the earlier devices were already
+							// written.
+							return false;
+						}
 
-					deviceRegistryKey.SetValue(HidReportDesctiptor, data);
-					deviceRegistryKey.SetValue(HidReportDesctiptorSize, data.Length);
+						deviceRegistryKey.SetValue(HidReportDesctiptor, data);
+						deviceRegistryKey.SetValue(HidReportDesctiptorSize, data.Length);
+					}
 				}
 				
 				refresh_vjoy_specific((ushort)getvJoyVersion());
