@@ -99,9 +99,13 @@ namespace DroidJoyServer {
                 canEnterMutex = Mutex.WaitOne(TimeSpan.Zero, true);
                 IsNewInstance = canEnterMutex;
             }
+            catch (AbandonedMutexException) {
+                // An instance ended without releasing the mutex; this thread owns it now.
+                IsNewInstance = true;
+            }
             catch (Exception) {
                 // ignore all errors
-                IsNewInstance = false;
+                IsNewInstance = canEnterMutex = false;
             }
             return canEnterMutex;
         }

@@ -390,32 +390,33 @@ namespace DroidJoyServer.ViewModel
         {
             try
             {
-                Process process = new Process();
-
-                process.StartInfo.FileName = "cmd.exe";
-                process.StartInfo.Arguments = "/C " + INSTALL_COMMAND;
-                process.StartInfo.WindowStyle = ProcessWindowStyle.Normal;
-                // UseShellExecute must be true for the "runas" verb to take effect. If the user
-                // declines elevation, Start throws, and the catch below reports it.
-                process.StartInfo.UseShellExecute = true;
-                process.StartInfo.Verb = "runas"; // enforces an elevated session
-                process.Start();
-
-                int result;
-                // This blocks the calling thread, the UI thread when run from the dialog callback,
-                // for up to the current timeout.
-                if (!process.WaitForExit(PROCESS_EXECUTE_TIMEOUT_MS))
+                using (Process process = new Process())
                 {
-                    process.Kill();
-                    result = RESULT_PROCESS_TIMEOUT;
-                }
-                // exit code will be the error level
-                else
-                {
-                    result = process.ExitCode;
-                }
+                    process.StartInfo.FileName = "cmd.exe";
+                    process.StartInfo.Arguments = "/C " + INSTALL_COMMAND;
+                    process.StartInfo.WindowStyle = ProcessWindowStyle.Normal;
+                    // UseShellExecute must be true for the "runas" verb to take effect. If the user
+                    // declines elevation, Start throws, and the catch below reports it.
+                    process.StartInfo.UseShellExecute = true;
+                    process.StartInfo.Verb = "runas"; // enforces an elevated session
+                    process.Start();
 
-                InterpretInstallResultCode(result);
+                    int result;
+                    // This blocks the calling thread, the UI thread when run from the dialog callback,
+                    // for up to the current timeout.
+                    if (!process.WaitForExit(PROCESS_EXECUTE_TIMEOUT_MS))
+                    {
+                        process.Kill();
+                        result = RESULT_PROCESS_TIMEOUT;
+                    }
+                    // exit code will be the error level
+                    else
+                    {
+                        result = process.ExitCode;
+                    }
+
+                    InterpretInstallResultCode(result);
+                }
             }
             catch (Exception)
             {
@@ -456,28 +457,29 @@ namespace DroidJoyServer.ViewModel
         {
             try
             {
-                Process process = new Process();
-
-                process.StartInfo.FileName = "cmd.exe";
-                process.StartInfo.Arguments = "/C " + UNINSTALL_COMMAND;
-                process.StartInfo.WindowStyle = ProcessWindowStyle.Normal;
-                process.StartInfo.UseShellExecute = true;
-                process.StartInfo.Verb = "runas"; // enforces an elevated session
-                process.Start();
-
-                int result;
-                if (!process.WaitForExit(PROCESS_EXECUTE_TIMEOUT_MS))
+                using (Process process = new Process())
                 {
-                    process.Kill();
-                    result = RESULT_PROCESS_TIMEOUT;
-                }
-                // exit code will be the error level
-                else
-                {
-                    result = process.ExitCode;
-                }
+                    process.StartInfo.FileName = "cmd.exe";
+                    process.StartInfo.Arguments = "/C " + UNINSTALL_COMMAND;
+                    process.StartInfo.WindowStyle = ProcessWindowStyle.Normal;
+                    process.StartInfo.UseShellExecute = true;
+                    process.StartInfo.Verb = "runas"; // enforces an elevated session
+                    process.Start();
 
-                InterpretUninstallResultCode(result);
+                    int result;
+                    if (!process.WaitForExit(PROCESS_EXECUTE_TIMEOUT_MS))
+                    {
+                        process.Kill();
+                        result = RESULT_PROCESS_TIMEOUT;
+                    }
+                    // exit code will be the error level
+                    else
+                    {
+                        result = process.ExitCode;
+                    }
+
+                    InterpretUninstallResultCode(result);
+                }
             }
             catch (Exception)
             {
@@ -495,10 +497,12 @@ namespace DroidJoyServer.ViewModel
             }
             else if (result == RESULT_SUCCESS)
             {
+                InstallXInputAllowed = true;
                 messageManager.DisplayExecuteBatScriptResult("Success", "Successfully uninstalled XInput support!", "XInput emulation is no longer supported on this PC. If you did this by mistake, reinstall the feature by clicking the 'Install' button." + Environment.NewLine + Environment.NewLine + "Note: a reboot of DroidJoy is required!", VistaTaskDialogIcon.Information);
             }
             else if (result == RESULT_SUCCESS_REBOOT_REQUIRED)
             {
+                InstallXInputAllowed = true;
                 messageManager.DisplayExecuteBatScriptResult("Success", "Successfully uninstalled XInput support!" + Environment.NewLine + "A reboot of the System is required", "After a reboot of the System, XInput emulation is no longer supported on this PC. If you did this by mistake, reinstall the feature by clicking the 'Install' button." + Environment.NewLine + Environment.NewLine + "Note: a reboot of the System is required!", VistaTaskDialogIcon.Information);
             }
             else
@@ -664,11 +668,15 @@ namespace DroidJoyServer.ViewModel
             {
                 AvailableGamepads = gamepadManager.GetNumberOfConfiguredGamepads() - sessionManager.CountSessions();
                 ConnectedDevices.Remove(e.Ip);
-                // When only one device remains, it is selected. When none remain, the selection is
-                // left as it was.
+                // When only one device remains, it is selected. Otherwise a selection of the
+                // removed device is cleared, which disables kick-out.
                 if (ConnectedDevices.Count == 1)
                 {
                     CurrentConnectedDevice = ConnectedDevices[0];
+                }
+                else if (CurrentConnectedDevice == e.Ip)
+                {
+                    CurrentConnectedDevice = null;
                 }
                 messageManager.DisplayBaloonTipInfo("Disconnected", string.Format("Client disconnected!\n\nAddress: {0}!", e.Ip));
             });
