@@ -104,7 +104,7 @@ namespace DroidJoyServer {
                 IsNewInstance = true;
             }
             catch (Exception) {
-                // ignore all errors
+                // Any other error: not taken as the first instance.
                 IsNewInstance = canEnterMutex = false;
             }
             return canEnterMutex;
